@@ -240,6 +240,7 @@ namespace com.lanritro.nirvana.client
         internal readonly String selector;
         internal long position;
         internal bool more = true;
+        internal List<nConsumeEvent> matching;
 
         internal nQueuePeekContext(int batch, String aSelector)
         {
@@ -273,7 +274,7 @@ namespace com.lanritro.nirvana.client
          */
         public nConsumeEvent[] peek(nQueuePeekContext context)
         {
-            List<nConsumeEvent> matching = select(context.selector);
+            List<nConsumeEvent> matching = context.matching ??= select(context.selector);
             long last = matching.Count > 0 ? matching[^1].getEventID() : -1;
             nConsumeEvent[] batch = matching.Where(evt => evt.getEventID() >= context.position)
                 .Take(context.batchSize)
