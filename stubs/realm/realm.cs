@@ -51,9 +51,15 @@ namespace com.lanritro.nirvana.realm
                 String name;
                 while ((name = reader.ReadLine()) != null)
                 {
-                    List<String> events = queues.GetValueOrDefault(name, new List<String>());
-                    writer.WriteLine(queues.ContainsKey(name) ? events.Count : -1);
-                    events.ForEach(writer.WriteLine);
+                    if (queues.TryGetValue(name, out List<String> events))
+                    {
+                        writer.WriteLine(events.Count);
+                        events.ForEach(writer.WriteLine);
+                    }
+                    else
+                    {
+                        writer.WriteLine(-1);
+                    }
                     writer.Flush();
                 }
             }
