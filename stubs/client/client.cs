@@ -238,8 +238,7 @@ namespace com.lanritro.nirvana.client
     {
         internal readonly int batchSize;
         internal readonly String selector;
-        internal long position;
-        internal bool more = true;
+        internal int position;
         internal List<nConsumeEvent> matching;
 
         internal nQueuePeekContext(int batch, String aSelector)
@@ -250,7 +249,7 @@ namespace com.lanritro.nirvana.client
 
         public bool hasMore()
         {
-            return more;
+            return matching == null || position < matching.Count;
         }
     }
 
@@ -275,15 +274,9 @@ namespace com.lanritro.nirvana.client
         public nConsumeEvent[] peek(nQueuePeekContext context)
         {
             List<nConsumeEvent> matching = context.matching ??= select(context.selector);
-            long last = matching.Count > 0 ? matching[^1].getEventID() : -1;
-            nConsumeEvent[] batch = matching.Where(evt => evt.getEventID() >= context.position)
-                .Take(context.batchSize)
-                .Select(evt => new nConsumeEvent(evt.fields, evt.getEventID() == last)).ToArray();
-            if (batch.Length > 0)
-            {
-                context.position = batch[^1].getEventID() + 1;
-            }
-            context.more = context.position <= last;
+            nConsumeEvent[] batch = matching.Skip(context.position).Take(context.batchSize)
+                .Select(evt => new nConsumeEvent(evt.fields, evt == matching[^1])).ToArray();
+            context.position += batch.Length;
             return batch.Length > 0 ? batch : null;
         }
 
@@ -312,8 +305,8 @@ namespace com.lanritro.nirvana.client
             }
             try
             {
-                return table.Select(selector).Select(row => events[table.Rows.IndexOf(row)])
-                    .OrderBy(evt => evt.getEventID()).ToList();
+                HashSet<DataRow> selected = new HashSet<DataRow>(table.Select(selector));
+                return events.Where((evt, i) => selected.Contains(table.Rows[i])).ToList();
             }
             catch (DataException e)
             {
