@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 
 using com.lanritro.nirvana.client;
 
@@ -43,17 +44,20 @@ namespace com.lanritro.nirvana.apps
 
         protected void displayEventAttributes(nEventAttributes attributes)
         {
-            foreach (var pair in attributes)
-            {
-                Console.WriteLine("Attribute " + pair.Key + " = " + pair.Value);
-            }
+            display("Attribute", attributes);
         }
 
         protected void displayEventProperties(nEventProperties properties)
         {
-            foreach (var pair in properties)
+            display("Property", properties);
+        }
+
+        /** Prints each name and value, one a line */
+        private void display(String kind, IDictionary<String, String> pairs)
+        {
+            foreach (var pair in pairs)
             {
-                Console.WriteLine("Property " + pair.Key + " = " + pair.Value);
+                Console.WriteLine(kind + " " + pair.Key + " = " + pair.Value);
             }
         }
     }
