@@ -52,7 +52,7 @@ namespace com.lanritro.nirvana.apps
                 nQueueReader reader = queue.createReader(new nQueueReaderContext());
                 // The peek context carries the selector and keeps the read position between peek
                 // calls; the reader does not remove the events it returns.
-                nQueuePeekContext ctxp = (nQueuePeekContext) nQueueReader.createContext(
+                nQueuePeekContext ctxp = nQueueReader.createContext(
                     5, selector);
                 // A null first batch is the only case reported as "No events received". An empty
                 // non-null array prints nothing and still enters the hasMore loop.
