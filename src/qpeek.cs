@@ -140,7 +140,7 @@ namespace com.lanritro.nirvana.apps
             if (args.Length < 2)
             {
                 Usage();
-                System.Environment.Exit(2);
+                Environment.Exit(2);
             }
             String acName = args[1];
             int loglvl = 1;
@@ -149,7 +149,7 @@ namespace com.lanritro.nirvana.apps
             {
                 // Convert.ToInt32 throws on text that is not a number; nothing here catches it. A
                 // missing level defaults to 1, which prints summaries only.
-                loglvl = System.Convert.ToInt32(args[2]);
+                loglvl = Convert.ToInt32(args[2]);
             }
             if (args.Length > 3)
             {
@@ -159,7 +159,7 @@ namespace com.lanritro.nirvana.apps
             }
             if (args.Length > 4)
             {
-                reportCount = System.Convert.ToInt32(args[4]);
+                reportCount = Convert.ToInt32(args[4]);
             }
 
             String realm = args[0];
@@ -181,7 +181,7 @@ namespace com.lanritro.nirvana.apps
         {
             if (count == -1)
             {
-                startTime = System.DateTime.Now;
+                startTime = DateTime.Now;
                 count = 0;
             }
             count++;
@@ -192,7 +192,7 @@ namespace com.lanritro.nirvana.apps
             if (count == reportCount)
             {
                 count = 0;
-                DateTime endTime = System.DateTime.Now;
+                DateTime endTime = DateTime.Now;
 
                 if (logLevel >= 1)
                 {
