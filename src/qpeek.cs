@@ -171,7 +171,7 @@ namespace com.lanritro.nirvana.apps
         /// The single static instance is created before processArgs because doit and processArgs
         /// reach the session through mySelf.
         /// </summary>
-        public static new void Main(String[] args)
+        public static void Main(String[] args)
         {
             mySelf = new qpeek();
             mySelf.processArgs(args);
